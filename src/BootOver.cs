@@ -1,0 +1,11 @@
+namespace GarvaTo
+{
+    /// <summary>
+    /// The two channels the bootloader talks over
+    /// </summary>
+    enum BootOver
+    {
+        CDC,
+        HID
+    }
+}
