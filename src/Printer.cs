@@ -328,11 +328,12 @@ namespace GarvaTo
             var response = serial.Enquire(2500);
             Logger.Trace("ENQ: " + BitConverter.ToString(response));
             // SH and SV are only queried once ENQ has confirmed that the printer is in fiscal
-            // mode. Their failure does not change the result.
+            // mode. Their failure does not change the result. SV is parsed first, so that the
+            // model that ParseSH hard-codes for PANTUM is not overwritten.
             if (response.Length != 0)
             {
-                ParseSH(serial.RequestInTaxMode("SH", 2500));
                 ParseSV(serial.RequestInTaxMode("SV", 2500));
+                ParseSH(serial.RequestInTaxMode("SH", 2500));
                 return true;
             }
             return false;
