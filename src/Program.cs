@@ -9,7 +9,7 @@ namespace GarvaTo
     /// </summary>
     static class Program
     {
-        static int Main(string[] args)
+        internal static int Main(string[] args)
         {
             Console.WriteLine("Ports: " + string.Join(" ", Printer.GetSerialPortsWithPreference()));
 
