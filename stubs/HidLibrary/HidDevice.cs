@@ -122,7 +122,10 @@ namespace HidLibrary
                 }
                 catch
                 {
-                    report.ReadStatus = IsConnected ? HidDeviceData.ReadStatus.ReadError : HidDeviceData.ReadStatus.NotConnected;
+                    // a device that could not be opened counts as not connected, so it is not read again
+                    report.ReadStatus = reading != null && IsConnected
+                        ? HidDeviceData.ReadStatus.ReadError
+                        : HidDeviceData.ReadStatus.NotConnected;
                 }
                 callback(report);
             })

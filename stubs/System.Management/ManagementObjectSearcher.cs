@@ -39,8 +39,7 @@ namespace System.Management
 
         public IEnumerable<ManagementBaseObject> Get()
         {
-            lock (Instances)
-                return Instances.Where(x => x.ClassName.Equals(className, StringComparison.OrdinalIgnoreCase)).ToList();
+            return Instances.Where(x => x.ClassName.Equals(className, StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
         public void Dispose()
