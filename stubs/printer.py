@@ -85,14 +85,13 @@ class Printer:
         if xor(frame[1:]) != 0:
             return bytes([NAK])
         command = frame[1:end].decode("ascii", "replace")
-        if command == "g":
-            self.boot = True
-            return b""
         if command == "SH":
             return tax_frame("SH\n" + self.sh)
         if command == "SV":
             return tax_frame("SV\n" + self.sv)
-        return tax_frame(command)
+        if command == "g":
+            self.boot = True
+        return b""
 
     def boot_request(self):
         # ENQ and every byte outside a frame is dropped
