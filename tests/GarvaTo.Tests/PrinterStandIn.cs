@@ -19,9 +19,10 @@ namespace GarvaTo.Tests
         public PrinterStandIn(params string[] options)
         {
             var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(root.FullName, "stubs", "printer.py")))
+            string script;
+            while (!File.Exists(script = Path.Combine(root.FullName, "stubs", "printer.py")))
                 root = root.Parent;
-            var arguments = new[] { Path.Combine(root.FullName, "stubs", "printer.py"), Link }.Concat(options);
+            var arguments = new[] { script, Link }.Concat(options);
             process = Process.Start(new ProcessStartInfo("python3", string.Join(" ", arguments.Select(x => $"\"{x}\"")))
             {
                 UseShellExecute = false,
