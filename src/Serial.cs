@@ -108,15 +108,15 @@ namespace GarvaTo
                 serialPort.DiscardInBuffer();
                 serialPort.Write(enq, 0, enq.Length);
 
-                // the timeout is in the caller
-                for (int i = 0; i < timeout; i += 10)
+                // the timeout is in the caller; a status split across reads is gathered whole
+                for (int i = 0; i < timeout && response.Length < 5; i += 10)
                 {
                     System.Threading.Thread.Sleep(10);
                     if (serialPort.BytesToRead > 0)
                     {
-                        response = new byte[serialPort.BytesToRead];
-                        serialPort.Read(response, 0, response.Length);
-                        break;
+                        var read = response.Length;
+                        Array.Resize(ref response, read + serialPort.BytesToRead);
+                        serialPort.Read(response, read, response.Length - read);
                     }
                 }
                 // Only valid responses.
@@ -141,6 +141,7 @@ namespace GarvaTo
         {
             var requestTrama = PrinterTaxProtocol.CodeMessage(request);
             var response = "";
+            var responseTrama = new byte[0];
 
             try
             {
@@ -154,10 +155,10 @@ namespace GarvaTo
                     System.Threading.Thread.Sleep(10);
                     if (serialPort.BytesToRead > 0)
                     {
-                        byte[] responseTrama = new byte[serialPort.BytesToRead];
-                        serialPort.Read(responseTrama, 0, responseTrama.Length);
-                        // Each read is decoded on its own. A frame split across reads fails to
-                        // decode, and polling then continues.
+                        var read = responseTrama.Length;
+                        Array.Resize(ref responseTrama, read + serialPort.BytesToRead);
+                        serialPort.Read(responseTrama, read, responseTrama.Length - read);
+                        // The reads are gathered, so a frame split across reads decodes once whole.
                         response = PrinterTaxProtocol.DecodeMessage(responseTrama);
                     }
                 }
@@ -181,6 +182,7 @@ namespace GarvaTo
         {
             var requestTrama = PrinterBootProtocol.CodeMessage(request);
             var response = new byte[0];
+            var responseTrama = new byte[0];
 
             try
             {
@@ -194,8 +196,9 @@ namespace GarvaTo
                     System.Threading.Thread.Sleep(10);
                     if (serialPort.BytesToRead > 0)
                     {
-                        byte[] responseTrama = new byte[serialPort.BytesToRead];
-                        serialPort.Read(responseTrama, 0, responseTrama.Length);
+                        var read = responseTrama.Length;
+                        Array.Resize(ref responseTrama, read + serialPort.BytesToRead);
+                        serialPort.Read(responseTrama, read, responseTrama.Length - read);
                         response = PrinterBootProtocol.DecodeMessage(responseTrama);
                     }
                 }

@@ -1,11 +1,12 @@
 #!/usr/bin/env python3
 """Stand-in for the fiscal printer at the other end of the serial cable; not part of the program.
 
-    python3 stubs/printer.py LINK [--boot] [--sh TEXT] [--sv TEXT]
+    python3 stubs/printer.py LINK [--boot] [--sh TEXT] [--sv TEXT] [--gap MS]
 
 Opens a pseudo-terminal, links LINK to its slave end and answers as the printer does, in fiscal
 mode (STX data ETX XOR; ENQ gets a status) until "g", then in its bootloader (SOH, DLE stuffing,
-CRC-16/XMODEM low byte first, EOT) until command 5. Its framing is written here from the
+CRC-16/XMODEM low byte first, EOT) until command 5. With --gap each answer goes out in two halves,
+MS milliseconds apart, as a slow line delivers it. Its framing is written here from the
 protocol, not taken from the project, so that a fault on either side shows.
 """
 import argparse
@@ -13,6 +14,7 @@ import os
 import pty
 import signal
 import sys
+import time
 import tty
 
 STX, ETX, EOT, ENQ, SOH, DLE, NAK = 0x02, 0x03, 0x04, 0x05, 0x01, 0x10, 0x15
@@ -133,6 +135,7 @@ def main():
     parser.add_argument("--boot", action="store_true", help="start in the bootloader")
     parser.add_argument("--sh", default="PR\n441\nF\n2020")
     parser.add_argument("--sv", default="1.00")
+    parser.add_argument("--gap", type=int, default=0, help="milliseconds between the halves of each answer")
     args = parser.parse_args()
 
     master, slave = pty.openpty()
@@ -152,6 +155,10 @@ def main():
     printer = Printer(args.boot, args.sh, args.sv)
     while True:
         answer = printer.feed(os.read(master, 4096))
+        if answer and args.gap:
+            os.write(master, answer[:len(answer) // 2])
+            time.sleep(args.gap / 1000)
+            answer = answer[len(answer) // 2:]
         if answer:
             os.write(master, answer)
 

@@ -13,12 +13,13 @@ namespace GarvaTo.Tests
         }
 
         [Theory]
-        [InlineData("PR\n441\nF\n2020", "1.00", "PR441F2020", true)]
-        [InlineData("PR\nND\nF\n2020", "PR441", "PR441", false)]
-        [InlineData("PANTUM\n1\nF\n2020", "1.00", "ZYA", false)]
-        public void FiscalPrinterOnUserPortGivesTaxAndModel(string sh, string sv, string model, bool respondsToSh)
+        [InlineData("PR\n441\nF\n2020", "1.00", "PR441F2020", true, "0")]
+        [InlineData("PR\n441\nF\n2020", "1.00", "PR441F2020", true, "50")] // each reply split across reads
+        [InlineData("PR\nND\nF\n2020", "PR441", "PR441", false, "0")]
+        [InlineData("PANTUM\n1\nF\n2020", "1.00", "ZYA", false, "0")]
+        public void FiscalPrinterOnUserPortGivesTaxAndModel(string sh, string sv, string model, bool respondsToSh, string gap)
         {
-            using (new PrinterStandIn("--sh", sh, "--sv", sv))
+            using (new PrinterStandIn("--sh", sh, "--sv", sv, "--gap", gap))
             {
                 var printer = AtStandIn();
 
@@ -28,10 +29,12 @@ namespace GarvaTo.Tests
             }
         }
 
-        [Fact]
-        public void PrinterInBootloaderGivesCdcAndModel()
+        [Theory]
+        [InlineData("0")]
+        [InlineData("50")] // the reply split across reads
+        public void PrinterInBootloaderGivesCdcAndModel(string gap)
         {
-            using (new PrinterStandIn("--boot"))
+            using (new PrinterStandIn("--boot", "--gap", gap))
             {
                 var printer = AtStandIn();
 
