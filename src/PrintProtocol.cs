@@ -53,15 +53,16 @@ namespace GarvaTo
         public static string DecodeMessage(byte[] data)
         {
             var list = new List<byte>(data);
-            if (list.Any(x => x == NAK))
+            // The checksum byte may take any value, so NAK, STX and ETX are looked for before it
+            var body = list.Take(list.Count - 1).ToList();
+            if (body.Any(x => x == NAK))
                 return "";
             if (list.Count < 4)
                 return ""; // crap
-            // A valid frame is STX, data, ETX, checksum. The checksum byte itself may not be ETX,
-            // and the data may not contain a second STX or ETX.
+            // A valid frame is STX, data, ETX, checksum. The data may not contain STX or ETX.
             if (list.FirstOrDefault() != STX || list.ElementAt(list.Count - 2) != ETX)
                 return ""; // crap
-            if (list.IndexOf(STX) != list.LastIndexOf(STX) || list.IndexOf(ETX) != list.LastIndexOf(ETX))
+            if (body.IndexOf(STX) != body.LastIndexOf(STX) || body.IndexOf(ETX) != body.LastIndexOf(ETX))
                 return ""; // crap
             // Including the checksum byte in the XOR makes a correct frame yield 0.
             if (Checksum(data) != 0x00)

@@ -16,6 +16,15 @@ namespace GarvaTo.Tests
         }
 
         [Theory]
+        [InlineData("AW")] // checksum NAK
+        [InlineData("AA")] // checksum ETX
+        [InlineData("A@")] // checksum STX
+        public void TaxFrameWhoseChecksumIsAControlByteDecodes(string data)
+        {
+            Assert.Equal(data, PrinterTaxProtocol.DecodeMessage(PrinterTaxProtocol.CodeMessage(data)));
+        }
+
+        [Theory]
         [InlineData(new byte[] { 0x02, 0x53, 0x15, 0x03, 0x45 })] // holds a NAK
         [InlineData(new byte[] { 0x02, 0x53, 0x48, 0x03, 0x19 })] // wrong checksum
         [InlineData(new byte[] { 0x02, 0x03, 0x03 })]             // too short
