@@ -17,6 +17,7 @@ namespace GarvaTo
         readonly System.Timers.Timer timer;
         readonly AutoResetEvent onReportEvent; // a thread event synchronizer
         byte[] buffer;
+        byte[] received = new byte[0]; // reports of the response so far
 
         /// <summary>
         /// Constructor that opens HID interface, if present.
@@ -63,6 +64,10 @@ namespace GarvaTo
                 if (!device.IsOpen)
                     device.OpenDevice();
 
+                // a report from an earlier request or an insertion is no answer to this one
+                onReportEvent.Reset();
+                received = new byte[0];
+
                 // hid frames always 64 bytes long per packet
                 var tx = PrinterBootProtocol.CodeMessage(data).ToList();
                 // The encoded frame is split into 64-byte reports. For example, a 150-byte frame
@@ -106,11 +111,15 @@ namespace GarvaTo
                 return;
             }
 
-            // decode response and return
+            // decode response and return; a frame longer than one report is read on until it decodes
             if (report.Data.Length != 0 && report.ReadStatus == HidDeviceData.ReadStatus.Success)
             {
-                buffer = PrinterBootProtocol.DecodeMessage(report.Data);
-                onReportEvent.Set();
+                received = received.Concat(report.Data).ToArray();
+                buffer = PrinterBootProtocol.DecodeMessage(received);
+                if (buffer.Length != 0)
+                    onReportEvent.Set();
+                else
+                    device.ReadReport(OnReport);
             }
             else if (report.ReadStatus != HidDeviceData.ReadStatus.NotConnected)
                 device.ReadReport(OnReport); // Reread!
