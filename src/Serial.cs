@@ -114,9 +114,7 @@ namespace GarvaTo
                     System.Threading.Thread.Sleep(10);
                     if (serialPort.BytesToRead > 0)
                     {
-                        var read = response.Length;
-                        Array.Resize(ref response, read + serialPort.BytesToRead);
-                        serialPort.Read(response, read, response.Length - read);
+                        ReadAvailable(ref response);
                     }
                 }
                 // Only valid responses.
@@ -155,9 +153,7 @@ namespace GarvaTo
                     System.Threading.Thread.Sleep(10);
                     if (serialPort.BytesToRead > 0)
                     {
-                        var read = responseTrama.Length;
-                        Array.Resize(ref responseTrama, read + serialPort.BytesToRead);
-                        serialPort.Read(responseTrama, read, responseTrama.Length - read);
+                        ReadAvailable(ref responseTrama);
                         // The reads are gathered, so a frame split across reads decodes once whole.
                         response = PrinterTaxProtocol.DecodeMessage(responseTrama);
                     }
@@ -196,9 +192,7 @@ namespace GarvaTo
                     System.Threading.Thread.Sleep(10);
                     if (serialPort.BytesToRead > 0)
                     {
-                        var read = responseTrama.Length;
-                        Array.Resize(ref responseTrama, read + serialPort.BytesToRead);
-                        serialPort.Read(responseTrama, read, responseTrama.Length - read);
+                        ReadAvailable(ref responseTrama);
                         response = PrinterBootProtocol.DecodeMessage(responseTrama);
                     }
                 }
@@ -249,6 +243,17 @@ namespace GarvaTo
             thread.Start();
             if (!thread.Join(2500))
                 thread.Abort();
+        }
+
+        /// <summary>
+        /// Appends the bytes waiting on the port to those read before, so a reply split across
+        /// reads is gathered whole.
+        /// </summary>
+        void ReadAvailable(ref byte[] received)
+        {
+            var read = received.Length;
+            Array.Resize(ref received, read + serialPort.BytesToRead);
+            serialPort.Read(received, read, received.Length - read);
         }
         #endregion
     }
