@@ -61,7 +61,7 @@ namespace GarvaTo
 
                 // Open runs on a separate thread because opening some ports can hang. After 150 ms
                 // the thread is aborted, and the port counts as usable only if it is open by then.
-                var aow_is_not_working = new Thread(() =>
+                var openThread = new Thread(() =>
                         {
                             try { serialPort.Open(); }
                             catch { serialPort.Close(); }
@@ -69,9 +69,9 @@ namespace GarvaTo
                 {
                     IsBackground = true
                 };
-                aow_is_not_working.Start();
+                openThread.Start();
                 Thread.Sleep(150);
-                aow_is_not_working.Abort();
+                openThread.Abort();
 
                 // If the port is open then it was successfully configured
                 successfullConfigured = serialPort.IsOpen;
