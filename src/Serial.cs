@@ -111,7 +111,7 @@ namespace GarvaTo
                 // the timeout is in the caller; a status split across reads is gathered whole
                 for (int i = 0; i < timeout && response.Length < 5; i += 10)
                 {
-                    System.Threading.Thread.Sleep(10);
+                    Thread.Sleep(10);
                     if (serialPort.BytesToRead > 0)
                     {
                         ReadAvailable(ref response);
@@ -150,7 +150,7 @@ namespace GarvaTo
                 // the timeout is in the caller
                 for (int i = 0; i < timeout && string.IsNullOrEmpty(response); i += 10)
                 {
-                    System.Threading.Thread.Sleep(10);
+                    Thread.Sleep(10);
                     if (serialPort.BytesToRead > 0)
                     {
                         ReadAvailable(ref responseTrama);
@@ -189,7 +189,7 @@ namespace GarvaTo
                 // the timeout is in the caller
                 for (int i = 0; i < timeout && response.Length == 0; i += 10)
                 {
-                    System.Threading.Thread.Sleep(10);
+                    Thread.Sleep(10);
                     if (serialPort.BytesToRead > 0)
                     {
                         ReadAvailable(ref responseTrama);
